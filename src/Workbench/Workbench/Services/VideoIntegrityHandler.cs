@@ -52,11 +52,11 @@ namespace Lanratra.Export.ValidationTool.Services
                     await Task.Run(() => Unzip(protectedVideoFilePath, tempFolder, md5HashedPw)).ConfigureAwait(false);
                 }
 
-                var exportMediaDataHandler = new ExportMetaDataHandler(signatureService, fileSystem, tempFolder);
+                var exportMetaDataHandler = new ExportMetaDataHandler(signatureService, fileSystem, tempFolder);
 
-                if (exportMediaDataHandler.IsExportMetaDataAvailable())
+                if (exportMetaDataHandler.IsExportMetaDataAvailable())
                 {
-                    await HandleExportWithMetaDataAsync(exportMediaDataHandler).ConfigureAwait(false);
+                    await HandleExportWithMetaDataAsync(exportMetaDataHandler).ConfigureAwait(false);
                 }
                 else
                 {
@@ -136,11 +136,11 @@ namespace Lanratra.Export.ValidationTool.Services
             }
         }
 
-        private async Task HandleExportWithMetaDataAsync(ExportMetaDataHandler exportMediaDataHandler)
+        private async Task HandleExportWithMetaDataAsync(ExportMetaDataHandler exportMetaDataHandler)
         {
-            if (exportMediaDataHandler.IntegrityIsValid())
+            if (exportMetaDataHandler.IntegrityIsValid())
             {
-                await CheckIntegrityAsync(exportMediaDataHandler).ConfigureAwait(false);
+                await CheckIntegrityAsync(exportMetaDataHandler).ConfigureAwait(false);
             }
             else
             {
@@ -148,9 +148,9 @@ namespace Lanratra.Export.ValidationTool.Services
             }
         }
 
-        private async Task CheckIntegrityAsync(ExportMetaDataHandler exportMediaDataHandler)
+        private async Task CheckIntegrityAsync(ExportMetaDataHandler exportMetaDataHandler)
         {
-            var exportMetaData = exportMediaDataHandler.Get();
+            var exportMetaData = exportMetaDataHandler.Get();
             videoIntegrityCheckResult.ExportMetaData = exportMetaData;
 
             if (await Task.Run(() => VerifySignature(exportMetaData)).ConfigureAwait(false))
